@@ -65,11 +65,11 @@ namespace GarsaNix
       XmlDocument doc;
       try { doc = ExchangeCore.Xml(request.xml, MaximumXmlChars); } catch { throw new DiagnosticException("XML de teste inválido ou com conteúdo proibido."); }
       var ns = ExchangeCore.Names(doc);
-      Require(doc.DocumentElement.LocalName == "NFe" && doc.DocumentElement.NamespaceURI == FiscalCore.NFeNamespace, "A solicitação deve conter uma única NFe.");
+      Require(doc.DocumentElement.LocalName == "NFe" && doc.DocumentElement.NamespaceURI == FiscalCore.Nfe, "A solicitação deve conter uma única NFe.");
       Require(doc.SelectNodes("//n:infNFe", ns).Count == 1 && doc.SelectNodes("//ds:Signature", ns).Count == 0 && doc.SelectNodes("//*[@Id or @ID or @id]").Count == 1, "XML já assinado, ambíguo ou com identificadores duplicados.");
       var inf = doc.SelectSingleNode("/n:NFe/n:infNFe", ns) as XmlElement;
       Require(inf != null && inf.GetAttribute("Id") == "NFe" + request.accessKey && inf.GetAttribute("versao") == "4.00", "Chave ou versão do XML não corresponde à solicitação.");
-      Require(doc.DocumentElement.ChildNodes.OfType<XmlElement>().All(e => e == inf || (e.LocalName == "infNFeSupl" && e.NamespaceURI == FiscalCore.NFeNamespace)) && doc.SelectNodes("/n:NFe/n:infNFeSupl", ns).Count == (request.model == "65" ? 1 : 0), "Conteúdo inesperado na NFe.");
+      Require(doc.DocumentElement.ChildNodes.OfType<XmlElement>().All(e => e == inf || (e.LocalName == "infNFeSupl" && e.NamespaceURI == FiscalCore.Nfe)) && doc.SelectNodes("/n:NFe/n:infNFeSupl", ns).Count == (request.model == "65" ? 1 : 0), "Conteúdo inesperado na NFe.");
       Require(Value(inf, "n:ide/n:cUF", ns) == "42" && Value(inf, "n:ide/n:tpAmb", ns) == "2" && Value(inf, "n:ide/n:mod", ns) == request.model && Value(inf, "n:ide/n:tpEmis", ns) == request.accessKey.Substring(34, 1) && Value(inf, "n:emit/n:CNPJ", ns) == request.cnpj, "XML fora de homologação SC ou divergente da solicitação.");
       if (request.accessKey[34] == '9') QrText(doc, ns, inf, request.accessKey);
       return doc;

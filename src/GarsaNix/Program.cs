@@ -9,7 +9,7 @@ namespace GarsaNix
         [STAThread]
         static void Main()
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT && Type.GetType("Mono.Runtime") == null)
             {
                 Console.Error.WriteLine("Aplicativo para Windows 10/11.");
                 return;

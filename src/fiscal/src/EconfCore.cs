@@ -159,7 +159,7 @@ namespace GarsaNix
         {
             ChainResult chain = await Task.Run(() => FiscalCore.CheckChain(cert)).ConfigureAwait(false); var r = loaded.Request;
             if (journal.Exists(r.accessKey + ":" + r.operation + ":" + r.sequence)) throw new DiagnosticException("Esta sequência de conciliação já tem um desfecho gravado neste computador. Consulte a chave antes de repetir.");
-            var prepared = Prepare(loaded, cert, DateTime.UtcNow); journal.BeginAttempt(r.id, r.accessKey, prepared.Endpoint, prepared.Action, prepared.SoapXml);
+            var prepared = Prepare(loaded, cert, DateTime.UtcNow); journal.BeginAttempt(r.accessKey + ":" + r.operation + ":" + r.sequence, r.accessKey, prepared.Endpoint, prepared.Action, prepared.SoapXml);
             using (var handler = new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false, ClientCertificates = { cert }, SslProtocols = System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13 })
             using (var client = new HttpClient(handler, true) { Timeout = TimeSpan.FromSeconds(90) })
             {
@@ -184,10 +184,10 @@ namespace GarsaNix
                     }
                 }
                 string transport = response.IsSuccessStatusCode ? "response" : "http-error-indeterminate";
-                string tx = Attest(loaded, chain, cert, transport, body, eventXml); journal.RecordResult(r.id, r.accessKey, transport, response.IsSuccessStatusCode, body ?? string.Empty); return tx;
+                string tx = Attest(loaded, chain, cert, transport, body, eventXml); journal.RecordResult(r.accessKey + ":" + r.operation + ":" + r.sequence, r.accessKey, transport, response.IsSuccessStatusCode, body ?? string.Empty); return tx;
             }
-            catch (OperationCanceledException) { string tx = Attest(loaded, chain, cert, "timeout-indeterminate", string.Empty, eventXml); journal.RecordResult(r.id, r.accessKey, "timeout-indeterminate", false, string.Empty); return tx; }
-            catch (Exception ex) { string tx = Attest(loaded, chain, cert, "transport-indeterminate", ex.Message, eventXml); journal.RecordResult(r.id, r.accessKey, "transport-indeterminate", false, ex.Message); return tx; }
+            catch (OperationCanceledException) { string tx = Attest(loaded, chain, cert, "timeout-indeterminate", string.Empty, eventXml); journal.RecordResult(r.accessKey + ":" + r.operation + ":" + r.sequence, r.accessKey, "timeout-indeterminate", false, string.Empty); return tx; }
+            catch (Exception ex) { string tx = Attest(loaded, chain, cert, "transport-indeterminate", ex.Message, eventXml); journal.RecordResult(r.accessKey + ":" + r.operation + ":" + r.sequence, r.accessKey, "transport-indeterminate", false, ex.Message); return tx; }
         }
     }
 }

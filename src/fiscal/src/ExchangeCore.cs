@@ -144,6 +144,15 @@ namespace GarsaNix
         {
             using (var request = new HttpRequestMessage(HttpMethod.Post, prepared.Endpoint)) { request.Headers.Add("SOAPAction", prepared.Action); request.Content = new StringContent(prepared.SoapXml, Encoding.UTF8, "application/soap+xml"); using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false)) using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false)) using (var buffer = new MemoryStream()) { var data = new byte[8192]; int n; while ((n = await stream.ReadAsync(data, 0, data.Length, token).ConfigureAwait(false)) > 0) { if (buffer.Length + n > MaximumResponseBytes) throw new DiagnosticException("Resposta da SEFAZ maior que o limite seguro."); buffer.Write(data, 0, n); } return Utf8.GetString(buffer.ToArray()); } }
         }
+        internal static string ReadResponseBody(HttpResponseMessage response)
+        {
+            using (var stream = response.Content.ReadAsStreamAsync().Result) using (var buffer = new MemoryStream())
+            {
+                var data = new byte[8192]; int n;
+                while ((n = stream.Read(data, 0, data.Length)) > 0) { if (buffer.Length + n > MaximumResponseBytes) throw new DiagnosticException("Resposta da SEFAZ maior que o limite seguro."); buffer.Write(data, 0, n); }
+                return Utf8.GetString(buffer.ToArray());
+            }
+        }
         internal static string Attest(LoadedRequest loaded, ChainResult chain, X509Certificate2 cert, string transport, string response, string eventXml)
         {
             var request = loaded.Request; var payload = new ExchangePayload { requestId = request.id, nonce = request.nonce, requestSha256 = loaded.Sha256, operation = request.operation, accessKey = request.accessKey, model = request.model, receivedAt = FiscalCore.Stamp(DateTime.UtcNow), transport = transport, responseXml = response, eventXml = eventXml, chain = chain, message = transport == "response" ? "Resposta recebida da SEFAZ em homologação. Importe no ERP para conferir o resultado fiscal." : "Tentativa encerrada sem confirmação fiscal. Importe este retorno no ERP e consulte a chave antes de qualquer novo envio." };
@@ -175,8 +184,9 @@ namespace GarsaNix
                 if (response == null) { try { journal.StoreNetworkError(loaded); return Attest(loaded, chain, cert, "network-error", null, prepared.EventXml); } catch (Exception caught) { if (caught is UnstoredResponseException) throw; throw new UnstoredResponseException(Attest(loaded, chain, cert, "network-error", null, prepared.EventXml)); } }
             }
             catch (DiagnosticException) { throw; }
-            try { journal.Store(loaded, response); return Attest(loaded, chain, cert, "response", response, prepared.EventXml); }
-            catch (Exception caught) { if (caught is UnstoredResponseException) throw; throw new UnstoredResponseException(Attest(loaded, chain, cert, "response", response, prepared.EventXml)); }
+            string envelope = Attest(loaded, chain, cert, "response", response, prepared.EventXml);
+            try { journal.Store(loaded, envelope, response); return envelope; }
+            catch (Exception caught) { if (caught is UnstoredResponseException) throw; throw new UnstoredResponseException(envelope); }
         }
     }
     public sealed class UnstoredResponseException : Exception

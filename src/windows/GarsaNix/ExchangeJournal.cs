@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
@@ -19,14 +20,18 @@ public sealed class ExchangeJournal {
     static byte[] Protect(string value) {
         return ProtectedData.Protect(new UTF8Encoding(false, true).GetBytes(value), Entropy, DataProtectionScope.CurrentUser);
     }
-    public string Recover(string key) {
+    Dictionary<string, string> Read(string key) {
         string response = FilePath(key, ".response");
-        if (File.Exists(response)) {
-            if (new FileInfo(response).Length > 16777216) throw new DiagnosticException("Diário local excede o limite.");
-            byte[] protectedData = File.ReadAllBytes(response);
-            string json = new UTF8Encoding(false, true).GetString(ProtectedData.Unprotect(protectedData, Entropy, DataProtectionScope.CurrentUser));
-            var serializer = new JavaScriptSerializer { MaxJsonLength = 16777216 };
-            var values = serializer.Deserialize<Dictionary<string, string>>(json);
+        if (!File.Exists(response)) return null;
+        if (new FileInfo(response).Length > 16777216) throw new DiagnosticException("Diário local excede o limite.");
+        byte[] protectedData = File.ReadAllBytes(response);
+        string json = new UTF8Encoding(false, true).GetString(ProtectedData.Unprotect(protectedData, Entropy, DataProtectionScope.CurrentUser));
+        var serializer = new JavaScriptSerializer { MaxJsonLength = 16777216 };
+        return serializer.Deserialize<Dictionary<string, string>>(json);
+    }
+    public string Recover(string key) {
+        var values = Read(key);
+        if (values != null) {
             if (!values.ContainsKey("envelope")) throw new DiagnosticException("Registro local inválido. Consulte a chave no ERP.");
             return values["envelope"];
         }
@@ -41,9 +46,11 @@ public sealed class ExchangeJournal {
         }
     }
     public void Complete(string key, string response, string originalResponseXml = "") {
-        string final = FilePath(key, ".response");
+        Write(FilePath(key, ".response"), ExchangeCore.Serialize(new { envelope = response, originalResponseXml = originalResponseXml }));
+    }
+    void Write(string final, string content) {
         string temporary = final + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        byte[] protectedData = Protect(ExchangeCore.Serialize(new { envelope = response, originalResponseXml = originalResponseXml }));
+        byte[] protectedData = Protect(content);
         try {
             using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough)) {
                 stream.Write(protectedData, 0, protectedData.Length);
@@ -52,5 +59,19 @@ public sealed class ExchangeJournal {
             File.Move(temporary, final);
         } finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
+    // Keys that are not request hashes (an EConf "chave:operação:sequência") are named by their SHA-256.
+    static string Name(string key) { return Regex.IsMatch(key, "^[a-f0-9]{64}$") ? key : FiscalCore.Hash(new UTF8Encoding(false).GetBytes(key)); }
+    internal void Reserve(IBridgeRequest loaded, PreparedExchange prepared) { Begin(loaded.Sha256, prepared.SoapXml); }
+    public void Store(IBridgeRequest loaded, string envelope, string response) { Complete(loaded.Sha256, envelope, response); }
+    public void StoreNetworkError(IBridgeRequest loaded) { Write(FilePath(loaded.Sha256, ".unanswered"), FiscalCore.Stamp(DateTime.UtcNow)); }
+    public string FindExisting(string key) { var values = Read(key); string response; return values != null && values.TryGetValue("originalResponseXml", out response) && response != string.Empty ? response : null; }
+    public static void Validate(string response, LoadedRequest loaded, X509Certificate2 cert) {
+        try { ExchangeCore.Xml(response, ExchangeCore.MaximumResponseBytes); }
+        catch { throw new DiagnosticException("Retorno guardado no diário é inválido. Consulte a chave " + loaded.Request.accessKey + " no ERP antes de repetir."); }
+    }
+    public void ResendCached(string response) { Write(FilePath(Name(response), "." + DateTime.UtcNow.Ticks + ".resent"), FiscalCore.Stamp(DateTime.UtcNow)); }
+    public bool Exists(string key) { return File.Exists(FilePath(Name(key), ".sent")); }
+    public void BeginAttempt(string key, string accessKey, string endpoint, string action, string soapXml) { Begin(Name(key), soapXml); }
+    public void RecordResult(string key, string accessKey, string transport, bool success, string response) { Write(FilePath(Name(key), ".result"), ExchangeCore.Serialize(new { accessKey = accessKey, transport = transport, success = success, response = response })); }
 }
 }
