@@ -41,7 +41,7 @@ internal sealed class ExchangePanel : UserControl {
         body.Controls.Add(status);
         body.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(710, 0), Text = "O diário local é cifrado para este usuário do Windows e preservado ao desinstalar. Reabra uma solicitação concluída para recuperar a resposta; tarefas já tentadas não são reenviadas. Não apague o diário para repetir uma operação.", ForeColor = Color.DimGray, Margin = new Padding(0, 12, 0, 0) });
         review.Text = "Operações disponíveis: autorização, consulta por chave, cancelamento e carta de correção (somente NF-e 55).\r\n\r\nEste piloto não emite documentos em produção. A resposta só define o resultado fiscal depois de ser validada pelo ERP.\r\n\r\nO certificado A1 deve estar instalado em Pessoal > Certificados do usuário atual. A chave privada permanece no Windows. O diagnóstico da outra aba ajuda a conferir a cadeia ICP-Brasil antes de transmitir.";
-        open.Click += (s,e)=>Open(); select.Click += (s,e)=>SelectCertificate(); save.Click += (s,e)=>Save();
+        open.Click += (s,e)=>Open(); select.Click += (s,e)=>SelectCertificate(); save.Click += (s,e)=>Save(); send.Click += (s,e)=>Send();
         cancel.Click += (s,e)=>{if(cancellation!=null)cancellation.Cancel(); cancel.Enabled=false; status.Text="Interrupção solicitada. Se a tentativa já começou, a operação pode ter sido recebida pela SEFAZ. Aguarde o arquivo de retorno e consulte a chave no ERP.";};
     }
     public bool Working { get; private set; }
@@ -84,6 +84,20 @@ internal sealed class ExchangePanel : UserControl {
                 foreach (X509Certificate2 c in valid) c.Dispose();
             }
         } catch { MessageBox.Show(this, "Não foi possível abrir os certificados pessoais deste usuário do Windows."); }
+    }
+    async void Send() {
+        if (loaded == null) { status.Text = "Abra uma solicitação do ERP antes de executar."; return; }
+        if (selected == null) { status.Text = "Selecione o A1 que assinou o XML no ERP."; return; }
+        if (!confirm.Checked) { status.Text = "Revise os dados e marque a autorização desta única tentativa."; return; }
+        if (cancellation != null) cancellation.Dispose();
+        cancellation = new CancellationTokenSource(); envelope = null; SetBusy(true);
+        status.Text = "Validando assinatura, cadeia e revogação antes de uma única tentativa em homologação...";
+        try { envelope = await ExchangeCore.Execute(loaded, selected, ExchangeJournal.Default(), cancellation.Token); status.Text = "Retorno assinado disponível. Salve a resposta e importe no ERP."; }
+        catch (UnstoredResponseException error) { envelope = error.Envelope; status.Text = error.Message; }
+        catch (DiagnosticException error) { status.Text = error.Message; }
+        catch (OperationCanceledException) { status.Text = "Interrompida antes da transmissão. Nenhuma resposta foi registrada."; }
+        catch { status.Text = "Falha inesperada. Consulte a chave no ERP antes de repetir uma transmissão incerta."; }
+        finally { SetBusy(false); }
     }
     void Save() {
         if (envelope == null) return;
