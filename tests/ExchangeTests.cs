@@ -48,14 +48,6 @@ namespace GarsaNix.Tests
 
         static HttpClient Sefaz(string answer, Action<string> sent) { return Support.Client((request, body) => { sent(body); return Support.Answer(HttpStatusCode.OK, answer, "application/soap+xml"); }); }
 
-        // Checks the envelope's signature with the A1 and gives its payload.
-        static T Payload<T>(string envelope, X509Certificate2 cert)
-        {
-            var e = new JavaScriptSerializer().Deserialize<ExchangeEnvelope>(envelope); var raw = Convert.FromBase64String(e.payload);
-            using (var key = cert.GetRSAPublicKey()) Assert.True(key.VerifyData(raw, Convert.FromBase64String(e.signatureValue), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-            return new JavaScriptSerializer().Deserialize<T>(Encoding.UTF8.GetString(raw));
-        }
-
         [Fact]
         public async Task AuthorizeIsSentOnceAndRecoveredFromTheJournal()
         {
@@ -66,7 +58,7 @@ namespace GarsaNix.Tests
                 var answer = Sefaz("NFeAutorizacao4", "<retEnviNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"4.00\"><tpAmb>2</tpAmb><cStat>104</cStat><xMotivo>Lote processado</xMotivo></retEnviNFe>");
                 journal.Reserve(loaded, prepared);
                 var envelope = await ExchangeCore.Transact(loaded, cert, Chain, journal, prepared, Sefaz(answer, body => { sent++; Assert.Contains("<enviNFe", body); Assert.Contains("NFe" + key, body); }), CancellationToken.None);
-                var payload = Payload<ExchangePayload>(envelope, cert);
+                var payload = Support.Payload<ExchangePayload>(envelope, cert);
                 Assert.Equal("response", payload.transport); Assert.Equal(answer, payload.responseXml); Assert.Equal(loaded.Sha256, payload.requestSha256);
                 var queue = new BridgeQueue(journal.Recover, (r, t) => { sent++; return Task.FromResult(""); });
                 var task = queue.Submit(bytes);
@@ -84,7 +76,7 @@ namespace GarsaNix.Tests
                 var answer = Sefaz("NFeInutilizacao4", "<retInutNFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"4.00\"><infInut><cStat>102</cStat></infInut></retInutNFe>");
                 string body = null;
                 var envelope = await InutCore.Transact(loaded, cert, Chain, Support.Journal(), InutCore.Prepare(loaded, cert, Now), Sefaz(answer, b => body = b), CancellationToken.None);
-                var payload = Payload<InutPayload>(envelope, cert);
+                var payload = Support.Payload<InutPayload>(envelope, cert);
                 Assert.Equal("response", payload.transport); Assert.Equal(answer, payload.responseXml);
                 Assert.Contains("<infInut Id=\"" + InutCore.Id(loaded.Request) + "\"", body); Assert.Contains(payload.signedXml, body);
             }
@@ -101,7 +93,7 @@ namespace GarsaNix.Tests
                 var answer = Sefaz("NFeRecepcaoEvento4", "<retEnvEvento xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\"><cStat>128</cStat></retEnvEvento>");
                 string body = null;
                 var envelope = await EconfCore.Transact(loaded, cert, Chain, Support.Journal(), EconfCore.Prepare(loaded, cert, Now), Sefaz(answer, b => body = b), CancellationToken.None);
-                var payload = Payload<EconfPayload>(envelope, cert);
+                var payload = Support.Payload<EconfPayload>(envelope, cert);
                 Assert.Equal("response", payload.transport); Assert.Equal(answer, payload.responseXml);
                 Assert.Contains("<tpEvento>110750</tpEvento>", body); Assert.Contains("<detPag>", payload.eventXml);
             }
@@ -116,7 +108,7 @@ namespace GarsaNix.Tests
                 var loaded = ExchangeCore.Load(bytes, Now); var prepared = ExchangeCore.Prepare(loaded, cert, Now);
                 journal.Reserve(loaded, prepared);
                 var unanswered = Support.Client((request, body) => { throw new HttpRequestException("sem rede"); });
-                Assert.Equal("network-error", Payload<ExchangePayload>(await ExchangeCore.Transact(loaded, cert, Chain, journal, prepared, unanswered, CancellationToken.None), cert).transport);
+                Assert.Equal("network-error", Support.Payload<ExchangePayload>(await ExchangeCore.Transact(loaded, cert, Chain, journal, prepared, unanswered, CancellationToken.None), cert).transport);
                 Assert.Throws<DiagnosticException>(() => journal.Recover(loaded.Sha256));
                 Assert.Equal("failed", new BridgeQueue(journal.Recover, (r, t) => Task.FromResult("")).Submit(bytes).status);
 

@@ -32,13 +32,6 @@ namespace GarsaNix.Tests
                 { "chave", chave }, { "eventXml", eventXml }, { "issuedAt", Support.Stamp(issued) }, { "expiresAt", Support.Stamp(issued.AddMinutes(15)) } }), DateTime.UtcNow);
         }
 
-        static NfsePayload Payload(string envelope)
-        {
-            var json = new JavaScriptSerializer();
-            var raw = Convert.FromBase64String(json.Deserialize<ExchangeEnvelope>(envelope).payload);
-            return json.Deserialize<NfsePayload>(Encoding.UTF8.GetString(raw));
-        }
-
         [Fact]
         public async Task EmitPostsSignedDpsAndJournalsTheEnvelope()
         {
@@ -55,7 +48,7 @@ namespace GarsaNix.Tests
                 return Support.Answer(HttpStatusCode.Created, "{\"chaveAcesso\":\"" + Chave + "\"}", "application/json");
             });
             var envelope = await NfseCore.Transact(loaded, cert, new ChainResult { status = "test" }, journal, null, client, CancellationToken.None);
-            var payload = Payload(envelope);
+            var payload = Support.Payload<NfsePayload>(envelope, cert);
             Assert.Equal(1, posts);
             Assert.Equal("response", payload.transport);
             Assert.Equal(201, payload.httpStatus);
@@ -82,7 +75,7 @@ namespace GarsaNix.Tests
                 throw new InvalidOperationException(url);
             });
             var journal = Support.Journal();
-            var payload = Payload(await NfseCore.Transact(loaded, Support.A1(), null, journal, null, client, CancellationToken.None));
+            var a1 = Support.A1(); var payload = Support.Payload<NfsePayload>(await NfseCore.Transact(loaded, a1, null, journal, null, client, CancellationToken.None), a1);
             Assert.Equal("response", payload.transport);
             Assert.Equal(200, payload.httpStatus);
             Assert.Equal("{\"dps\":1}", payload.responseBody);

@@ -2,11 +2,13 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using Xunit;
 
 namespace GarsaNix.Tests
 {
@@ -20,6 +22,14 @@ namespace GarsaNix.Tests
         public static byte[] Json(object value) { return new UTF8Encoding(false).GetBytes(new JavaScriptSerializer().Serialize(value)); }
         public static HttpClient Client(Func<HttpRequestMessage, string, HttpResponseMessage> answer) { return new HttpClient(new Answering(answer)); }
         public static HttpResponseMessage Answer(HttpStatusCode status, string body, string mediaType) { return new HttpResponseMessage(status) { Content = new StringContent(body, new UTF8Encoding(false), mediaType) }; }
+        // Checks the envelope's signature with the A1 and gives its payload.
+        public static T Payload<T>(string envelope, X509Certificate2 cert)
+        {
+            var e = new JavaScriptSerializer().Deserialize<ExchangeEnvelope>(envelope); var raw = Convert.FromBase64String(e.payload);
+            using (var key = cert.GetRSAPublicKey()) Assert.True(key.VerifyData(raw, Convert.FromBase64String(e.signatureValue), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            return new JavaScriptSerializer().Deserialize<T>(Encoding.UTF8.GetString(raw));
+        }
+
         sealed class Answering : HttpMessageHandler
         {
             readonly Func<HttpRequestMessage, string, HttpResponseMessage> answer;

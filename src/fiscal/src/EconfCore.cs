@@ -170,7 +170,7 @@ namespace GarsaNix
 
         internal static async Task<string> Transact(LoadedEconf loaded, X509Certificate2 cert, ChainResult chain, ExchangeJournal journal, PreparedExchange prepared, HttpClient client, CancellationToken token)
         {
-            var r = loaded.Request; string eventXml = prepared.EventXml;
+            var r = loaded.Request; string eventXml = prepared.EventXml; string key = r.accessKey + ":" + r.operation + ":" + r.sequence;
             try
             {
                 HttpResponseMessage response; string body;
@@ -184,10 +184,10 @@ namespace GarsaNix
                     }
                 }
                 string transport = response.IsSuccessStatusCode ? "response" : "http-error-indeterminate";
-                string tx = Attest(loaded, chain, cert, transport, body, eventXml); journal.RecordResult(r.accessKey + ":" + r.operation + ":" + r.sequence, r.accessKey, transport, response.IsSuccessStatusCode, body ?? string.Empty); return tx;
+                string tx = Attest(loaded, chain, cert, transport, body, eventXml); journal.RecordResult(key, r.accessKey, transport, response.IsSuccessStatusCode, body ?? string.Empty); return tx;
             }
-            catch (OperationCanceledException) { string tx = Attest(loaded, chain, cert, "timeout-indeterminate", string.Empty, eventXml); journal.RecordResult(r.accessKey + ":" + r.operation + ":" + r.sequence, r.accessKey, "timeout-indeterminate", false, string.Empty); return tx; }
-            catch (Exception ex) { string tx = Attest(loaded, chain, cert, "transport-indeterminate", ex.Message, eventXml); journal.RecordResult(r.accessKey + ":" + r.operation + ":" + r.sequence, r.accessKey, "transport-indeterminate", false, ex.Message); return tx; }
+            catch (OperationCanceledException) { string tx = Attest(loaded, chain, cert, "timeout-indeterminate", string.Empty, eventXml); journal.RecordResult(key, r.accessKey, "timeout-indeterminate", false, string.Empty); return tx; }
+            catch (Exception ex) { string tx = Attest(loaded, chain, cert, "transport-indeterminate", ex.Message, eventXml); journal.RecordResult(key, r.accessKey, "transport-indeterminate", false, ex.Message); return tx; }
         }
     }
 }
