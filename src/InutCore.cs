@@ -95,7 +95,7 @@ namespace GarsaNix
         {
             var prepared = Prepare(loaded, cert, DateTime.UtcNow);
             var chain = await Task.Run(() => FiscalCore.CheckChain(cert), token).ConfigureAwait(false);
-            using (var handler = new HttpClientHandler())
+            using (var handler = new HttpClientHandler { ClientCertificates = { cert } })
             using (var client = new HttpClient(handler))
                 return await Transact(loaded, cert, chain, journal, prepared, client, token).ConfigureAwait(false);
         }

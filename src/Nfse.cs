@@ -82,7 +82,7 @@ public static partial class NfseCore {
   using(var key=cert.GetRSAPrivateKey())return Json().Serialize(new ExchangeEnvelope{format=ResponseFormat,payload=Convert.ToBase64String(raw),certificateDer=Convert.ToBase64String(cert.RawData),signatureValue=Convert.ToBase64String(key.SignData(raw,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1))});
  }
  public static async Task<string> Execute(LoadedNfse loaded,X509Certificate2 cert,ExchangeJournal journal,CancellationToken token){
-  var chain=await Task.Run(()=>FiscalCore.CheckChain(cert),token).ConfigureAwait(false);using(var handler=new HttpClientHandler()){handler.AllowAutoRedirect=false;handler.UseCookies=false;using(var client=new HttpClient(handler)){client.Timeout=TimeSpan.FromSeconds(30);return await Transact(loaded,cert,chain,journal,null,client,token).ConfigureAwait(false);}}
+  var chain=await Task.Run(()=>FiscalCore.CheckChain(cert),token).ConfigureAwait(false);using(var handler=new HttpClientHandler()){handler.AllowAutoRedirect=false;handler.UseCookies=false;handler.ClientCertificates.Add(cert);using(var client=new HttpClient(handler)){client.Timeout=TimeSpan.FromSeconds(30);return await Transact(loaded,cert,chain,journal,null,client,token).ConfigureAwait(false);}}
  }
 }
 }

@@ -283,7 +283,7 @@ namespace GarsaNix
                         status = "completed";
                         message = t.model == "NFSe-PROD" ? "NFS-e transmitida em PRODUÇÃO recebeu retorno válido. Guarde o número da nota no ERP."
                             : t.operation == "authorize" ? "Lote transmitido e recibo assinado recebido. Consulte o protocolo antes de autorizar o XML."
-                            : t.operation == "query" ? "Resposta autenticada, assinada e validada recebida."
+                            : t.operation != "sign" && t.operation != "menufiscal" ? "Resposta autenticada, assinada e validada recebida."
                             : "Assinatura gerada localmente com o A1 selecionado. Nada foi transmitido.";
                     }
                 }

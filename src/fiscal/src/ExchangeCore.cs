@@ -163,7 +163,7 @@ namespace GarsaNix
             ChainResult chain = await Task.Run(() => FiscalCore.CheckChain(cert), token).ConfigureAwait(false);
             var prepared = Prepare(loaded, cert, DateTime.UtcNow);
             string existing = journal.FindExisting(loaded.Sha256);
-            using (var handler = new HttpClientHandler { AllowAutoRedirect = false, CheckCertificateRevocationList = true })
+            using (var handler = new HttpClientHandler { AllowAutoRedirect = false, CheckCertificateRevocationList = true, ClientCertificates = { cert } })
             using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(50) })
             {
                 if (existing != null) { ExchangeJournal.Validate(existing, loaded, cert); journal.ResendCached(existing); return ExchangeCore.Attest(loaded, chain, cert, "response", existing, prepared.EventXml); }
