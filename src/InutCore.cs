@@ -25,7 +25,7 @@ namespace GarsaNix
         public static bool IsInut(byte[] bytes) { try { var v = Json().Deserialize<Dictionary<string, object>>(Utf8.GetString(bytes)); object f; return v != null && v.TryGetValue("format", out f) && Format.Equals(f); } catch { return false; } }
         static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024, RecursionLimit = 24 }; }
         static void Require(bool condition, string message) { if (!condition) throw new DiagnosticException(message); }
-        static bool Match(string s, string expression) { return s != null && Regex.IsMatch(s, expression, RegexOptions.CultureInvariant); }
+        static bool Match(string s, string expression) { return s != null && Regex.IsMatch(s, expression.Replace("$", "\\z"), RegexOptions.CultureInvariant); }
         static DateTime Date(string value) { DateTime parsed; if (value == null || !value.EndsWith("Z", StringComparison.Ordinal) || !DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out parsed)) throw new DiagnosticException("Data da solicitação inválida."); return parsed; }
         public static LoadedInut Load(byte[] bytes, DateTime now, bool checkTime = true)
         {
@@ -111,8 +111,9 @@ namespace GarsaNix
                     var response = await FiscalCore.PostSoap(client, prepared.Endpoint, prepared.Service, prepared.Action, prepared.SoapXml, cert, deadline.Token).ConfigureAwait(false);
                     return Attest(loaded, chain, cert, "response", response, prepared.EventXml);
                 }
-                catch (Exception)
+                catch (Exception caught)
                 {
+                    if (caught is DiagnosticException) throw;
                     return Attest(loaded, chain, cert, "attempt-unanswered", string.Empty, prepared.EventXml);
                 }
             }

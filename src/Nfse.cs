@@ -26,7 +26,7 @@ public static partial class NfseCore {
  public static string Amb(NfseRequest r) { return r.environment == "production" ? "1" : "2"; }
  static JavaScriptSerializer Json() { var j=new JavaScriptSerializer(); j.MaxJsonLength=8388608; j.RecursionLimit=24; return j; }
  static void Require(bool condition,string message){if(!condition) throw new DiagnosticException(message);}
- static bool Match(string s,string expression){return s!=null && Regex.IsMatch(s,expression,RegexOptions.CultureInvariant);}
+ static bool Match(string s,string expression){return s!=null && Regex.IsMatch(s,expression.Replace("$","\\z"),RegexOptions.CultureInvariant);}
  static DateTime Date(string value){var result=default(DateTime);if(value==null||!value.EndsWith("Z",StringComparison.Ordinal)||!DateTime.TryParse(value,CultureInfo.InvariantCulture,DateTimeStyles.AdjustToUniversal|DateTimeStyles.AssumeUniversal,out result))throw new DiagnosticException("Data da solicitação inválida.");return result;}
  public static bool IsNfse(byte[] bytes){try{var root=Json().Deserialize<Dictionary<string,object>>(Utf8.GetString(bytes));object f;return root!=null&&root.TryGetValue("format",out f)&&Format.Equals(f);}catch{return false;}}
  public static LoadedNfse Load(byte[] bytes,DateTime now,bool checkTime=true){

@@ -39,9 +39,9 @@ namespace GarsaNix.Tests
             return doc.OuterXml;
         }
 
-        static byte[] Authorize(string key, X509Certificate2 cert)
+        static byte[] Authorize(string key, X509Certificate2 cert, string operation = "authorize", string protocol = "", string correction = "", int sequence = 0)
         {
-            return Support.Json(new { format = "ixdaria.fiscal-request.v1", id = "pedido-1", documentId = "nota-1", nonce = "nonce-0123456789abcdef", operation = "authorize", model = "55", environment = "homologation", state = "SC", cnpj = Support.Cnpj, accessKey = key, signedXml = Signed(key, cert), certificateSha256 = FiscalCore.Hash(cert.RawData), protocol = "", reason = "", correction = "", sequence = 0, issuedAt = Support.Stamp(Now.AddMinutes(-1)), expiresAt = Support.Stamp(Now.AddMinutes(14)) });
+            return Support.Json(new { format = "ixdaria.fiscal-request.v1", id = "pedido-1", documentId = "nota-1", nonce = "nonce-0123456789abcdef", operation = operation, model = "55", environment = "homologation", state = "SC", cnpj = Support.Cnpj, accessKey = key, signedXml = Signed(key, cert), certificateSha256 = FiscalCore.Hash(cert.RawData), protocol = protocol, reason = "", correction = correction, sequence = sequence, issuedAt = Support.Stamp(Now.AddMinutes(-1)), expiresAt = Support.Stamp(Now.AddMinutes(14)) });
         }
 
         static string Sefaz(string service, string ret) { return "<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\"><soap:Body><nfeResultMsg xmlns=\"http://www.portalfiscal.inf.br/nfe/wsdl/" + service + "\">" + ret + "</nfeResultMsg></soap:Body></soap:Envelope>"; }
@@ -63,6 +63,13 @@ namespace GarsaNix.Tests
                 var queue = new BridgeQueue(journal.Recover, (r, t) => { sent++; return Task.FromResult(""); });
                 var task = queue.Submit(bytes);
                 Assert.Equal("completed", task.status); Assert.Equal(envelope, task.envelope); Assert.Equal(1, sent);
+
+                // A CC-e executed again is answered from the journal with the event the SEFAZ registered, not a newly signed one.
+                var correct = ExchangeCore.Load(Authorize(key, cert, "correct", "142260000000001", "Correcao do endereco do destinatario", 1), Now); var registered = ExchangeCore.Prepare(correct, cert, Now.AddMinutes(-1));
+                journal.Reserve(correct, registered);
+                await ExchangeCore.Transact(correct, cert, Chain, journal, registered, Sefaz(answer, body => sent++), CancellationToken.None);
+                var repeated = Support.Payload<ExchangePayload>(await ExchangeCore.Execute(correct, cert, journal, CancellationToken.None), cert);
+                Assert.Equal(registered.EventXml, repeated.eventXml); Assert.Equal(answer, repeated.responseXml); Assert.Equal(2, sent);
             }
         }
 

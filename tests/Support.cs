@@ -10,6 +10,9 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
+// Mono makes the user's ProtectedData key on first use, unsafely across threads: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GarsaNix.Tests
 {
     // The test A1 (tests/data/make-a1.sh) and an HttpClient whose handler answers as the remote service would.

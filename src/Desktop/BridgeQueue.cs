@@ -47,7 +47,9 @@ namespace GarsaNix
             var handler = Changed;
             if (handler != null)
             {
-                try { handler(t.Copy()); }
+                BridgeTask copy;
+                lock (gate) copy = t.Copy();
+                try { handler(copy); }
                 catch { /* observer never affects queue state */ }
             }
         }

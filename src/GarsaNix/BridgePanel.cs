@@ -286,7 +286,9 @@ namespace GarsaNix
                 }
                 catch (BridgeError error)
                 {
+                    Fill();
                     status.Text = error.Message;
+                    return;
                 }
                 Fill();
             };
@@ -301,7 +303,9 @@ namespace GarsaNix
                 }
                 catch (BridgeError error)
                 {
+                    Fill();
                     status.Text = error.Message;
+                    return;
                 }
                 Fill();
             };

@@ -25,7 +25,7 @@ namespace GarsaNix
         static readonly string[] Ufs = { "AC", "AL", "AP", "AM", "BA", "CE", "DF", "ES", "GO", "MA", "MT", "MS", "MG", "PA", "PB", "PR", "PE", "PI", "RJ", "RN", "RS", "RO", "RR", "SC", "SP", "SE", "TO" };
         static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024, RecursionLimit = 24 }; }
         static void Require(bool condition, string message) { if (!condition) throw new DiagnosticException(message); }
-        static bool Match(string s, string expression) { return s != null && Regex.IsMatch(s, expression, RegexOptions.CultureInvariant); }
+        static bool Match(string s, string expression) { return s != null && Regex.IsMatch(s, expression.Replace("$", "\\z"), RegexOptions.CultureInvariant); }
         static DateTime Date(string value) { DateTime parsed; if (value == null || !value.EndsWith("Z", StringComparison.Ordinal) || !DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal|DateTimeStyles.AdjustToUniversal, out parsed)) throw new DiagnosticException("Data da solicitação inválida."); return parsed; }
         public static bool IsEconf(byte[] bytes) { try { var d = Json().Deserialize<Dictionary<string, object>>(Utf8.GetString(bytes)); object f; return d != null && d.TryGetValue("format", out f) && Format.Equals(f); } catch { return false; } }
         public static string Type(string operation) { return operation == "econf" ? "110750" : "110751"; }

@@ -26,7 +26,7 @@ namespace GarsaNix
         private static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024, RecursionLimit = 24 }; }
         public static string Serialize(object value) { return Json().Serialize(value); }
         private static void Require(bool condition, string message) { if (!condition) throw new DiagnosticException(message); }
-        private static bool Match(string s, string expression) { return s != null && Regex.IsMatch(s, expression, RegexOptions.CultureInvariant); }
+        private static bool Match(string s, string expression) { return s != null && Regex.IsMatch(s, expression.Replace("$", "\\z"), RegexOptions.CultureInvariant); }
         private static DateTime Date(string value)
         {
             DateTime parsed; Require(value != null && value.EndsWith("Z", StringComparison.Ordinal) && DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out parsed), "Data da solicitação inválida.");
@@ -166,7 +166,7 @@ namespace GarsaNix
             using (var handler = new HttpClientHandler { AllowAutoRedirect = false, CheckCertificateRevocationList = true, ClientCertificates = { cert } })
             using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(50) })
             {
-                if (existing != null) { ExchangeJournal.Validate(existing, loaded, cert); journal.ResendCached(existing); return ExchangeCore.Attest(loaded, chain, cert, "response", existing, prepared.EventXml); }
+                if (existing != null) { ExchangeJournal.Validate(existing, loaded, cert); journal.ResendCached(existing); return ExchangeCore.Attest(loaded, chain, cert, "response", existing, journal.FindEvent(loaded.Sha256)); }
                 journal.Reserve(loaded, prepared);
                 return await Transact(loaded, cert, chain, journal, prepared, client, token).ConfigureAwait(false);
             }

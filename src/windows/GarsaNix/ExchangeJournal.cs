@@ -64,6 +64,8 @@ public sealed class ExchangeJournal {
     internal void Reserve(IBridgeRequest loaded, PreparedExchange prepared) { Begin(loaded.Sha256, prepared.SoapXml); }
     public void Store(IBridgeRequest loaded, string envelope, string response) { Complete(loaded.Sha256, envelope, response); }
     public void StoreNetworkError(IBridgeRequest loaded) { Write(FilePath(loaded.Sha256, ".unanswered"), FiscalCore.Stamp(DateTime.UtcNow)); }
+    // The event as it was sent with the journalled response (the payload of the stored envelope).
+    public string FindEvent(string key) { var serializer = new JavaScriptSerializer { MaxJsonLength = 16777216 }; return serializer.Deserialize<ExchangePayload>(Encoding.UTF8.GetString(Convert.FromBase64String(serializer.Deserialize<ExchangeEnvelope>(Read(key)["envelope"]).payload))).eventXml; }
     public string FindExisting(string key) { var values = Read(key); string response; return values != null && values.TryGetValue("originalResponseXml", out response) && response != string.Empty ? response : null; }
     public static void Validate(string response, LoadedRequest loaded, X509Certificate2 cert) {
         try { ExchangeCore.Xml(response, ExchangeCore.MaximumResponseBytes); }

@@ -60,7 +60,9 @@ namespace GarsaNix {
    select.Click += delegate { SelectCertificate(); };
    document.TextChanged += delegate { ResetReport(); };
    run.Click += async delegate {
+    if (!confirm.Checked) { output.Text="Marque a autorização para consultar o certificado e o status da SEFAZ/SVRS em homologação."; return; }
     try {
+     if (cancellation!=null) cancellation.Dispose();
      cancellation=new CancellationTokenSource(TimeSpan.FromSeconds(45)); SetBusy(true); output.Text="Consultando a SEFAZ/SVRS em homologação...";
      var r=await FiscalCore.Check(document.Text,HomologationCertificateValidator.Evaluate(selected),cancellation.Token);
      report=r; output.Text=Describe(r);
@@ -72,7 +74,7 @@ namespace GarsaNix {
    FormClosing += (s,e) => { if (working || exchange.Working || bridge.Working) { e.Cancel=true; if (cancellation!=null) cancellation.Cancel(); output.Text="Aguarde o encerramento da consulta antes de fechar."; } else if (selected!=null) selected.Dispose(); };
   }
   void Restore(){ Show(); if(WindowState==FormWindowState.Minimized) WindowState=FormWindowState.Normal; Activate(); }
-  void SetBusy(bool busy) { run.Enabled=select.Enabled=confirm.Enabled=document.Enabled=!busy; cancel.Enabled=busy; save.Enabled=!busy && report!=null; }
+  void SetBusy(bool busy) { working=busy; run.Enabled=select.Enabled=confirm.Enabled=document.Enabled=!busy; cancel.Enabled=busy; save.Enabled=!busy && report!=null; }
   void ResetReport() { report=null; save.Enabled=false; }
   void SelectCertificate() {
    try { using (var store=new X509Store(StoreName.My,StoreLocation.CurrentUser)) { store.Open(OpenFlags.OpenExistingOnly); var candidates=new X509Certificate2Collection(); foreach (var c in store.Certificates) { if (c.HasPrivateKey) candidates.Add(c); else c.Dispose(); }
