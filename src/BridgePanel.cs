@@ -141,25 +141,25 @@ namespace GarsaNix
                 queue = new BridgeQueue(sha => ExchangeJournal.Default().Recover(sha),
                     (loaded, token) =>
                     {
-                        X509Certificate2 id = selected;
-                        if (id == null)
+                        X509Certificate2 cert = selected;
+                        if (cert == null)
                             throw new DiagnosticException("Selecione no conector o A1 da empresa.");
-                        var push = loaded as LoadedRequest;
-                        if (push != null)
-                            return ExchangeCore.Execute(push, id, ExchangeJournal.Default(), token);
-                        var xmlJob = loaded as LoadedSign;
-                        if (xmlJob != null)
-                            return SignCore.Execute(xmlJob, id, token);
+                        var request = loaded as LoadedRequest;
+                        if (request != null)
+                            return ExchangeCore.Execute(request, cert, ExchangeJournal.Default(), token);
+                        var sign = loaded as LoadedSign;
+                        if (sign != null)
+                            return SignCore.Execute(sign, cert, token);
                         var inut = loaded as LoadedInut;
                         if (inut != null)
-                            return InutCore.Execute(inut, id, ExchangeJournal.Default(), token);
+                            return InutCore.Execute(inut, cert, ExchangeJournal.Default(), token);
                         var econf = loaded as LoadedEconf;
                         if (econf != null)
-                            return EconfCore.Execute(econf, id, ExchangeJournal.Default(), token);
+                            return EconfCore.Execute(econf, cert, ExchangeJournal.Default(), token);
                         var menu = loaded as LoadedMenuFiscal;
                         if (menu != null)
-                            return MenuFiscalCore.Execute(menu, id, token);
-                        return NfseCore.Execute((LoadedNfse)loaded, id, ExchangeJournal.Default(), token);
+                            return MenuFiscalCore.Execute(menu, cert, token);
+                        return NfseCore.Execute((LoadedNfse)loaded, cert, ExchangeJournal.Default(), token);
                     }, null);
                 queue.SelectedCertificate = () =>
                 {

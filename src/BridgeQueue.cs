@@ -80,15 +80,15 @@ namespace GarsaNix
         /// </summary>
         public BridgeTask Submit(byte[] bytes)
         {
-            IBridgeRequest v;
-            try { v = FiscalRequests.Load(bytes, clock(), false); }
+            IBridgeRequest loaded;
+            try { loaded = FiscalRequests.Load(bytes, clock(), false); }
             catch (DiagnosticException e) { throw new BridgeError(e.Message, 400); }
 
             BridgeTask task;
             bool approvedNow = false;
             lock (gate)
             {
-                if (tasks.TryGetValue(v.Sha256, out task))
+                if (tasks.TryGetValue(loaded.Sha256, out task))
                 {
                     Refresh(task);
                     if (task.status != "declined") return task.Copy();
@@ -101,10 +101,10 @@ namespace GarsaNix
                 // full verification only runs when the journal holds nothing
                 // for this request.
                 string committed = null;
-                string authority = null;
-                try { committed = recover(v.Sha256); }
-                catch (DiagnosticException caught) { authority = caught.Message; }
-                if (committed == null && authority == null)
+                string journalError = null;
+                try { committed = recover(loaded.Sha256); }
+                catch (DiagnosticException caught) { journalError = caught.Message; }
+                if (committed == null && journalError == null)
                 {
                     try { FiscalRequests.Load(bytes, clock(), true); }
                     catch (DiagnosticException e) { throw new BridgeError(e.Message, 400); }
@@ -120,22 +120,22 @@ namespace GarsaNix
                         tasks.Remove(old.id);
                     }
                     BridgeTask fresh = new BridgeTask();
-                    fresh.id = v.Sha256;
-                    fresh.requestId = v.RequestId;
-                    fresh.operation = v.Operation;
-                    fresh.model = v.Model;
-                    fresh.accessKey = v.Key;
-                    fresh.cnpj = v.Cnpj;
-                    fresh.certificateSha256 = v.CertificateSha256;
-                    fresh.protocol = v.Protocol;
-                    fresh.reason = v.Reason;
-                    fresh.correction = v.Correction;
-                    fresh.sequence = v.Sequence;
-                    fresh.issuedAt = v.IssuedAt;
-                    fresh.expiresAt = v.ExpiresAt;
+                    fresh.id = loaded.Sha256;
+                    fresh.requestId = loaded.RequestId;
+                    fresh.operation = loaded.Operation;
+                    fresh.model = loaded.Model;
+                    fresh.accessKey = loaded.Key;
+                    fresh.cnpj = loaded.Cnpj;
+                    fresh.certificateSha256 = loaded.CertificateSha256;
+                    fresh.protocol = loaded.Protocol;
+                    fresh.reason = loaded.Reason;
+                    fresh.correction = loaded.Correction;
+                    fresh.sequence = loaded.Sequence;
+                    fresh.issuedAt = loaded.IssuedAt;
+                    fresh.expiresAt = loaded.ExpiresAt;
                     fresh.createdAt = Stamp(clock());
                     fresh.envelope = string.Empty;
-                    fresh.Loaded = v;
+                    fresh.Loaded = loaded;
                     task = fresh;
                     tasks[task.id] = task;
                 }
@@ -147,10 +147,10 @@ namespace GarsaNix
                     task.envelope = committed;
                     task.message = "Retorno recuperado do diário local. Nenhuma nova transmissão foi feita.";
                 }
-                else if (authority != null)
+                else if (journalError != null)
                 {
                     task.status = "failed";
-                    task.message = authority;
+                    task.message = journalError;
                 }
                 else
                 {

@@ -272,8 +272,8 @@ namespace GarsaNix
                 head += "Access-Control-Allow-Origin: " + origin + "\r\nVary: Origin\r\nAccess-Control-Allow-Methods: GET, POST, OPTIONS\r\nAccess-Control-Allow-Headers: Authorization, Content-Type\r\nAccess-Control-Allow-Private-Network: true\r\n";
             }
 
-            byte[] head_bytes = Encoding.ASCII.GetBytes(head + "\r\n");
-            s.Write(head_bytes, 0, head_bytes.Length);
+            byte[] headBytes = Encoding.ASCII.GetBytes(head + "\r\n");
+            s.Write(headBytes, 0, headBytes.Length);
             s.Write(data, 0, data.Length);
             s.Flush();
         }

@@ -184,10 +184,10 @@ namespace GarsaNix
                     }
                 }
                 string transport = response.IsSuccessStatusCode ? "response" : "http-error-indeterminate";
-                string tx = Attest(loaded, chain, cert, transport, body, eventXml); journal.RecordResult(key, r.accessKey, transport, response.IsSuccessStatusCode, body ?? string.Empty); return tx;
+                string envelope = Attest(loaded, chain, cert, transport, body, eventXml); journal.RecordResult(key, r.accessKey, transport, response.IsSuccessStatusCode, body ?? string.Empty); return envelope;
             }
-            catch (OperationCanceledException) { string tx = Attest(loaded, chain, cert, "timeout-indeterminate", string.Empty, eventXml); journal.RecordResult(key, r.accessKey, "timeout-indeterminate", false, string.Empty); return tx; }
-            catch (Exception ex) { string tx = Attest(loaded, chain, cert, "transport-indeterminate", ex.Message, eventXml); journal.RecordResult(key, r.accessKey, "transport-indeterminate", false, ex.Message); return tx; }
+            catch (OperationCanceledException) { string envelope = Attest(loaded, chain, cert, "timeout-indeterminate", string.Empty, eventXml); journal.RecordResult(key, r.accessKey, "timeout-indeterminate", false, string.Empty); return envelope; }
+            catch (Exception ex) { string envelope = Attest(loaded, chain, cert, "transport-indeterminate", ex.Message, eventXml); journal.RecordResult(key, r.accessKey, "transport-indeterminate", false, ex.Message); return envelope; }
         }
     }
 }

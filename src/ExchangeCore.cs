@@ -111,29 +111,29 @@ namespace GarsaNix
             }
             else
             {
-                var inspected = new XmlDocument { PreserveWhitespace = true, XmlResolver = null }; var evt = Element(inspected, inspected, "evento", null); evt.SetAttribute("versao", "1.00");
-                var info = Element(inspected, evt, "infEvento", null); string tp = r.operation == "cancel" ? "110111" : r.operation == "substitute" ? "110112" : "110110"; info.SetAttribute("Id", "ID" + tp + r.accessKey + r.sequence.ToString("00", CultureInfo.InvariantCulture));
-                Element(inspected, info, "cOrgao", "42"); Element(inspected, info, "tpAmb", "2"); Element(inspected, info, "CNPJ", r.cnpj); Element(inspected, info, "chNFe", r.accessKey); Element(inspected, info, "dhEvento", new DateTimeOffset(now.ToUniversalTime()).ToOffset(TimeSpan.FromHours(-3)).ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture)); Element(inspected, info, "tpEvento", tp); Element(inspected, info, "nSeqEvento", r.sequence.ToString(CultureInfo.InvariantCulture)); Element(inspected, info, "verEvento", "1.00");
-                var det = Element(inspected, info, "detEvento", null); det.SetAttribute("versao", "1.00"); Element(inspected, det, "descEvento", r.operation == "cancel" ? "Cancelamento" : r.operation == "substitute" ? "Cancelamento por substituicao" : "Carta de Correcao");
-                if (r.operation == "cancel") { Element(inspected, det, "nProt", r.protocol); Element(inspected, det, "xJust", r.reason); }
-                else if (r.operation == "substitute") { Element(inspected, det, "cOrgaoAutor", "42"); Element(inspected, det, "tpAutor", "1"); Element(inspected, det, "verAplic", "Ixdaria-0.8.1"); Element(inspected, det, "nProt", r.protocol); Element(inspected, det, "xJust", r.reason); Element(inspected, det, "chNFeRef", r.correction); }
-                else { Element(inspected, det, "xCorrecao", r.correction); Element(inspected, det, "xCondUso", Conditions); }
+                var eventDocument = new XmlDocument { PreserveWhitespace = true, XmlResolver = null }; var evt = Element(eventDocument, eventDocument, "evento", null); evt.SetAttribute("versao", "1.00");
+                var info = Element(eventDocument, evt, "infEvento", null); string tp = r.operation == "cancel" ? "110111" : r.operation == "substitute" ? "110112" : "110110"; info.SetAttribute("Id", "ID" + tp + r.accessKey + r.sequence.ToString("00", CultureInfo.InvariantCulture));
+                Element(eventDocument, info, "cOrgao", "42"); Element(eventDocument, info, "tpAmb", "2"); Element(eventDocument, info, "CNPJ", r.cnpj); Element(eventDocument, info, "chNFe", r.accessKey); Element(eventDocument, info, "dhEvento", new DateTimeOffset(now.ToUniversalTime()).ToOffset(TimeSpan.FromHours(-3)).ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture)); Element(eventDocument, info, "tpEvento", tp); Element(eventDocument, info, "nSeqEvento", r.sequence.ToString(CultureInfo.InvariantCulture)); Element(eventDocument, info, "verEvento", "1.00");
+                var det = Element(eventDocument, info, "detEvento", null); det.SetAttribute("versao", "1.00"); Element(eventDocument, det, "descEvento", r.operation == "cancel" ? "Cancelamento" : r.operation == "substitute" ? "Cancelamento por substituicao" : "Carta de Correcao");
+                if (r.operation == "cancel") { Element(eventDocument, det, "nProt", r.protocol); Element(eventDocument, det, "xJust", r.reason); }
+                else if (r.operation == "substitute") { Element(eventDocument, det, "cOrgaoAutor", "42"); Element(eventDocument, det, "tpAutor", "1"); Element(eventDocument, det, "verAplic", "Ixdaria-0.8.1"); Element(eventDocument, det, "nProt", r.protocol); Element(eventDocument, det, "xJust", r.reason); Element(eventDocument, det, "chNFeRef", r.correction); }
+                else { Element(eventDocument, det, "xCorrecao", r.correction); Element(eventDocument, det, "xCondUso", Conditions); }
                 using (var key = RSACertificateExtensions.GetRSAPrivateKey(cert))
                 {
-                    var signer = new SignedXml(inspected) { SigningKey = key };
+                    var signer = new SignedXml(eventDocument) { SigningKey = key };
                     signer.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
                     signer.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
                     var reference = new Reference("#" + info.GetAttribute("Id")) { DigestMethod = SignedXml.XmlDsigSHA1Url };
                     reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
                     reference.AddTransform(new XmlDsigC14NTransform());
                     signer.AddReference(reference);
-                    var key2 = new KeyInfo();
-                    key2.AddClause(new KeyInfoX509Data(cert));
-                    signer.KeyInfo = key2;
+                    var keyInfo = new KeyInfo();
+                    keyInfo.AddClause(new KeyInfoX509Data(cert));
+                    signer.KeyInfo = keyInfo;
                     signer.ComputeSignature();
-                    evt.AppendChild(inspected.ImportNode(signer.GetXml(), true));
+                    evt.AppendChild(eventDocument.ImportNode(signer.GetXml(), true));
                 }
-                eventXml = inspected.OuterXml;
+                eventXml = eventDocument.OuterXml;
                 var envelopeEvent = Element(envelope, envelope, "envEvento", null); envelopeEvent.SetAttribute("versao", "1.00"); Element(envelope, envelopeEvent, "idLote", now.Ticks.ToString(CultureInfo.InvariantCulture).Substring(3)); envelopeEvent.AppendChild(envelope.ImportNode(evt, true));
                 method = "NFeRecepcaoEvento4"; path = "recepcaoevento/recepcaoevento4.asmx"; action = "nfeRecepcaoEvento";
             }

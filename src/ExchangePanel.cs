@@ -45,7 +45,7 @@ internal sealed class ExchangePanel : UserControl {
         cancel.Click += (s,e)=>{if(cancellation!=null)cancellation.Cancel(); cancel.Enabled=false; status.Text="Interrupção solicitada. Se a tentativa já começou, a operação pode ter sido recebida pela SEFAZ. Aguarde o arquivo de retorno e consulte a chave no ERP.";};
     }
     public bool Working { get; private set; }
-    static string Action(string operation) {
+    static string OperationName(string operation) {
         return operation == "authorize" ? "autorização" : operation == "query" ? "consulta por chave" : operation == "cancel" ? "cancelamento" : "carta de correção";
     }
     void SetBusy(bool busy) {
@@ -65,7 +65,7 @@ internal sealed class ExchangePanel : UserControl {
                 confirm.Checked = false;
                 save.Enabled = false;
                 ExchangeRequest r = request.Request;
-                review.Text = "Operação: " + Action(r.operation).ToUpperInvariant() + "\r\nModelo: " + (r.model=="55"?"NF-e 55":"NFC-e 65") + "\r\nAmbiente: HOMOLOGAÇÃO / SC — SEM VALIDADE FISCAL\r\nCNPJ: " + r.cnpj + "\r\nChave: " + r.accessKey + "\r\nSolicitação: " + r.id + "\r\nCriada: " + r.issuedAt + "\r\nExpira: " + r.expiresAt + "\r\nCertificado SHA-256: " + r.certificateSha256 + "\r\n\r\n" + (r.operation=="cancel"?"Protocolo: "+r.protocol+"\r\nJUSTIFICATIVA: "+r.reason:r.operation=="correct"?"Sequência: "+r.sequence+"\r\nCORREÇÃO: "+r.correction:string.Empty);
+                review.Text = "Operação: " + OperationName(r.operation).ToUpperInvariant() + "\r\nModelo: " + (r.model=="55"?"NF-e 55":"NFC-e 65") + "\r\nAmbiente: HOMOLOGAÇÃO / SC — SEM VALIDADE FISCAL\r\nCNPJ: " + r.cnpj + "\r\nChave: " + r.accessKey + "\r\nSolicitação: " + r.id + "\r\nCriada: " + r.issuedAt + "\r\nExpira: " + r.expiresAt + "\r\nCertificado SHA-256: " + r.certificateSha256 + "\r\n\r\n" + (r.operation=="cancel"?"Protocolo: "+r.protocol+"\r\nJUSTIFICATIVA: "+r.reason:r.operation=="correct"?"Sequência: "+r.sequence+"\r\nCORREÇÃO: "+r.correction:string.Empty);
                 status.Text = "Solicitação carregada. Confira todos os dados antes de executar.";
                 string recovered = ExchangeJournal.Default().Recover(request.Sha256);
                 if (recovered != null) { envelope = recovered; save.Enabled = true; status.Text = "Esta solicitação já foi concluída neste computador. A resposta guardada foi recuperada; salve e importe no ERP. Nenhuma nova transmissão foi feita."; }

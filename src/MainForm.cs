@@ -38,9 +38,9 @@ namespace GarsaNix {
    Font=new System.Drawing.Font("Segoe UI",10f); BackColor=System.Drawing.Color.FromArgb(244,247,248); AutoScaleMode=AutoScaleMode.Dpi;
    var layout=new TableLayoutPanel { Dock=DockStyle.Fill, Padding=new Padding(24), ColumnCount=1, RowCount=9 };
    var tabs=new TabControl { Dock=DockStyle.Fill };
-   var tracker=new TabPage("Arquivo (manual)"); tracker.Controls.Add(exchange);
+   var manual=new TabPage("Arquivo (manual)"); manual.Controls.Add(exchange);
    var diagnostic=new TabPage("Diagnóstico da conexão"); diagnostic.Controls.Add(layout);
-   tabs.TabPages.Add(direct); tabs.TabPages.Add(tracker); tabs.TabPages.Add(diagnostic); Controls.Add(tabs);
+   tabs.TabPages.Add(direct); tabs.TabPages.Add(manual); tabs.TabPages.Add(diagnostic); Controls.Add(tabs);
    for (int i=0;i<8;i++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
    layout.RowStyles.Add(new RowStyle(SizeType.Percent,100));
    tray.DoubleClick += delegate { Restore(); };
