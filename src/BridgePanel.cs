@@ -130,7 +130,7 @@ namespace GarsaNix
                 MaximumSize = new Size(760, 0),
                 ForeColor = Color.DimGray,
                 Margin = new Padding(0, 12, 0, 0),
-                Text = "Escuta somente 127.0.0.1:" + 17844 + " enquanto este aplicativo estiver aberto e aceita apenas o endereço do ERP Ixdaria com o código de conexão. Minimizar mantém a conexão; fechar encerra. Cada solicitação é registrada no diário cifrado antes do envio e nunca é repetida automaticamente.",
+                Text = "Escuta somente 127.0.0.1:" + BridgeServer.Port + " enquanto este aplicativo estiver aberto e aceita apenas o endereço do ERP Ixdaria com o código de conexão. Minimizar mantém a conexão; fechar encerra. Cada solicitação é registrada no diário cifrado antes do envio e nunca é repetida automaticamente.",
             });
 
             try
@@ -193,7 +193,7 @@ namespace GarsaNix
                     {
                         X509Certificate2 current = selected;
                         return current == null
-                            ? (object)null
+                            ? null
                             : new
                             {
                                 sha256 = FiscalCore.Hash(current.RawData),
@@ -210,7 +210,7 @@ namespace GarsaNix
                 {
                     server.Dispose();
                     server = null;
-                    serverStatus.Text = "A porta local " + 17844 +
+                    serverStatus.Text = "A porta local " + BridgeServer.Port +
                         " está em uso por outro programa. A conexão direta está indisponível; use a aba Arquivo (manual).";
                     generate.Enabled = revoke.Enabled = false;
                 }

@@ -142,7 +142,7 @@ namespace GarsaNix
             var envelope = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
             XmlElement lot = envelope.CreateElement("envEvento", "http://www.portalfiscal.inf.br/nfe"); envelope.AppendChild(lot); lot.SetAttribute("versao", "1.00");
             XmlElement id = envelope.CreateElement("idLote", "http://www.portalfiscal.inf.br/nfe"); id.InnerText = now.Ticks.ToString(CultureInfo.InvariantCulture).Substring(3); lot.AppendChild(id);
-            lot.AppendChild(envelope.ImportNode(ExchangeCore.Xml(signedEvent, 1024 * 1024).DocumentElement, true));
+            lot.AppendChild(envelope.ImportNode(ExchangeCore.Xml(signedEvent, ExchangeCore.MaximumRequestBytes).DocumentElement, true));
             string soap = "<Envelope xmlns=\"http://www.w3.org/2003/05/soap-envelope\"><Body><nfeDadosMsg xmlns=\"" + action + "\">" + envelope.OuterXml + "</nfeDadosMsg></Body></Envelope>";
             return new PreparedExchange { Endpoint = "https://" + (r.model == "65" ? "nfce" : "nfe") + "-homologacao.svrs.rs.gov.br/ws/recepcaoevento/recepcaoevento4.asmx", Service = "NFeRecepcaoEvento4", Action = action + "/nfeRecepcaoEvento", SoapXml = soap, EventXml = signedEvent };
         }

@@ -58,7 +58,7 @@ internal sealed class ExchangePanel : UserControl {
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             loaded = null; envelope = null; confirm.Checked = false; save.Enabled = false;
             try {
-                if (new FileInfo(dialog.FileName).Length > 1048576) throw new DiagnosticException("Arquivo acima do limite de 1 MB.");
+                if (new FileInfo(dialog.FileName).Length > ExchangeCore.MaximumRequestBytes) throw new DiagnosticException("Arquivo acima do limite de 1 MB.");
                 var request = ExchangeCore.Load(File.ReadAllBytes(dialog.FileName), DateTime.UtcNow, false);
                 loaded = request;
                 envelope = null;

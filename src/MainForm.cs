@@ -64,8 +64,8 @@ namespace GarsaNix {
     try {
      if (cancellation!=null) cancellation.Dispose();
      cancellation=new CancellationTokenSource(TimeSpan.FromSeconds(45)); SetBusy(true); output.Text="Consultando a SEFAZ/SVRS em homologação...";
-     var r=await FiscalCore.Check(document.Text,HomologationCertificateValidator.Evaluate(selected),cancellation.Token);
-     report=r; output.Text=Describe(r);
+     report=await FiscalCore.Check(document.Text,HomologationCertificateValidator.Evaluate(selected),cancellation.Token);
+     output.Text=Describe(report);
     } catch (OperationCanceledException) { output.Text="Consulta cancelada. Nenhuma resposta foi registrada como confirmação de nota."; }
     finally { SetBusy(false); }
    };
@@ -79,7 +79,7 @@ namespace GarsaNix {
   void SelectCertificate() {
    try { using (var store=new X509Store(StoreName.My,StoreLocation.CurrentUser)) { store.Open(OpenFlags.OpenExistingOnly); var candidates=new X509Certificate2Collection(); foreach (var c in store.Certificates) { if (c.HasPrivateKey) candidates.Add(c); else c.Dispose(); }
     var chosen=X509Certificate2UI.SelectFromCollection(candidates,"Certificado A1 da empresa","Escolha o e-CNPJ A1 instalado neste usuário. A chave não será exportada.",X509SelectionFlag.SingleSelection,Handle);
-    if (chosen.Count==1) { selected?.Dispose(); selected=new X509Certificate2((X509Certificate)chosen[0]); certificate.Text=selected.GetNameInfo(X509NameType.SimpleName,false)+"\nVálido até "+selected.NotAfter.ToString("dd/MM/yyyy")+"\nSHA-256: "+FiscalCore.Hash(selected.RawData); confirm.Checked=false; ResetReport(); }
+    if (chosen.Count==1) { selected?.Dispose(); selected=new X509Certificate2(chosen[0]); certificate.Text=selected.GetNameInfo(X509NameType.SimpleName,false)+"\nVálido até "+selected.NotAfter.ToString("dd/MM/yyyy")+"\nSHA-256: "+FiscalCore.Hash(selected.RawData); confirm.Checked=false; ResetReport(); }
     foreach(var c in candidates) c.Dispose(); } }
    catch { MessageBox.Show(this,"Não foi possível abrir os certificados do usuário. Confira o repositório Pessoal do Windows."); }
   }
