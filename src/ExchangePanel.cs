@@ -59,15 +59,14 @@ internal sealed class ExchangePanel : UserControl {
             loaded = null; envelope = null; confirm.Checked = false; save.Enabled = false;
             try {
                 if (new FileInfo(dialog.FileName).Length > ExchangeCore.MaximumRequestBytes) throw new DiagnosticException("Arquivo acima do limite de 1 MB.");
-                var request = ExchangeCore.Load(File.ReadAllBytes(dialog.FileName), DateTime.UtcNow, false);
-                loaded = request;
+                loaded = ExchangeCore.Load(File.ReadAllBytes(dialog.FileName), DateTime.UtcNow, false);
                 envelope = null;
                 confirm.Checked = false;
                 save.Enabled = false;
-                ExchangeRequest r = request.Request;
+                ExchangeRequest r = loaded.Request;
                 review.Text = "Operação: " + OperationName(r.operation).ToUpperInvariant() + "\r\nModelo: " + (r.model=="55"?"NF-e 55":"NFC-e 65") + "\r\nAmbiente: HOMOLOGAÇÃO / SC — SEM VALIDADE FISCAL\r\nCNPJ: " + r.cnpj + "\r\nChave: " + r.accessKey + "\r\nSolicitação: " + r.id + "\r\nCriada: " + r.issuedAt + "\r\nExpira: " + r.expiresAt + "\r\nCertificado SHA-256: " + r.certificateSha256 + "\r\n\r\n" + (r.operation=="cancel"?"Protocolo: "+r.protocol+"\r\nJUSTIFICATIVA: "+r.reason:r.operation=="correct"?"Sequência: "+r.sequence+"\r\nCORREÇÃO: "+r.correction:string.Empty);
                 status.Text = "Solicitação carregada. Confira todos os dados antes de executar.";
-                string recovered = ExchangeJournal.Default().Recover(request.Sha256);
+                string recovered = ExchangeJournal.Default().Recover(loaded.Sha256);
                 if (recovered != null) { envelope = recovered; save.Enabled = true; status.Text = "Esta solicitação já foi concluída neste computador. A resposta guardada foi recuperada; salve e importe no ERP. Nenhuma nova transmissão foi feita."; }
             } catch (DiagnosticException error) { status.Text = error.Message; }
             catch { status.Text = "Não foi possível abrir a solicitação ou recuperar o diário. Confira o arquivo e as permissões deste usuário. Não repita uma transmissão incerta."; }
