@@ -21,7 +21,8 @@ namespace GarsaNix
         {
             string path = FilePath(name);
             if (!File.Exists(path)) return null;
-            return new JavaScriptSerializer().Deserialize<T>(new UTF8Encoding(false, true).GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser)));
+            string text = new UTF8Encoding(false, true).GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser));
+            return text == "null" ? null : new JavaScriptSerializer().Deserialize<T>(text);
         }
         public void Put(string name, object value)
         {

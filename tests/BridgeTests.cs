@@ -61,6 +61,20 @@ namespace GarsaNix.Tests
         }
 
         [Fact]
+        public void PairingFromBuiltInOriginSurvivesRestart()
+        {
+            var folder = Folder();
+            var pairing = Pairing(folder);
+            string token;
+            using (var server = new BridgeServer(pairing, new BridgeQueue(sha => null, (r, t) => Task.FromResult("")), () => null, 0, new[] { Origin }))
+            {
+                server.Start();
+                token = Pair(server, pairing);
+            }
+            Assert.True(Pairing(folder).Authorize("Bearer " + token));
+        }
+
+        [Fact]
         public void RefusesWrongCodeMissingOrRevokedTokenAndForeignHostOrOrigin()
         {
             var pairing = Pairing();
